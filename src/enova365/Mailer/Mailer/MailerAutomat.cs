@@ -12,7 +12,7 @@ using Soneta.Types;
 using Soneta.Core;
 using System.Net.Mail;
 using System.IO;
-using enova365.Mailer.Utils.ToolsString;
+using enova365.Mailer.Utils;
 using Soneta.Handel;
 using enova365.Mailer.Model;
 using PridarexPDF;
