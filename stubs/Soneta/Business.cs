@@ -101,6 +101,17 @@ namespace Soneta.Business
     [Flags] public enum ActionTarget { Menu = 1, ToolbarWithText = 2 }
     public enum ActionIcon { Mail }
 
+    /// <summary>
+    /// Registers a worker for the rows, table or view of DataType.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public class WorkerAttribute : Attribute
+    {
+        public WorkerAttribute(Type workerType, Type dataType) { WorkerType = workerType; DataType = dataType; }
+        public Type WorkerType { get; }
+        public Type DataType { get; }
+    }
+
     public interface ITransaction : IDisposable
     {
         void Commit();

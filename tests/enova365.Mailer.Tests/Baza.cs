@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using Soneta.Business;
 using Soneta.Business.App;
@@ -63,12 +64,12 @@ namespace enova365.Mailer.Tests
         }
 
         /// <summary>
-        /// Mailer made as the host makes it, from a context holding the given values.
+        /// Mailer made as the host makes it, from a context holding the given values (null: none).
         /// </summary>
-        public Mailer.Mailer NowyMailer(params object[] wartosci)
+        public Mailer.Mailer NowyMailer(object wartosc, params object[] inne)
         {
             Context cx = Context.Empty.Clone(Session);
-            foreach (object w in wartosci)
+            foreach (object w in inne.Prepend(wartosc).Where(w => w != null))
                 cx.Set(w);
             return (Mailer.Mailer)cx.CreateObject(null, typeof(Mailer.Mailer), null);
         }
