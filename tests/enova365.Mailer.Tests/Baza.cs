@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using Soneta.Business;
 using Soneta.Business.App;
@@ -72,6 +74,18 @@ namespace enova365.Mailer.Tests
             foreach (object w in inne.Prepend(wartosc).Where(w => w != null))
                 cx.Set(w);
             return (Mailer.Mailer)cx.CreateObject(null, typeof(Mailer.Mailer), null);
+        }
+
+        /// <summary>
+        /// A port on 127.0.0.1 that nothing listens on.
+        /// </summary>
+        public static int CichyPort()
+        {
+            var nasluch = new TcpListener(IPAddress.Loopback, 0);
+            nasluch.Start();
+            int port = ((IPEndPoint)nasluch.LocalEndpoint).Port;
+            nasluch.Stop();
+            return port;
         }
 
         /// <summary>
