@@ -5,6 +5,7 @@ set -u
 cd "$(dirname "$0")"
 smtp_port=${SMTP_PORT:-2525}
 licence_port=${LICENCE_PORT:-8765}
+build=$(dotnet build MailerHost.csproj -nologo -v q 2>&1) || { echo "$build"; exit 1; }
 out=$(mktemp -d)
 /usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:$smtp_port > "$out/smtp.txt" 2>&1 &
 smtp=$!
@@ -12,7 +13,6 @@ python3 -u ../../stubs/LicenceServer/serwer_licencji.py $licence_port > "$out/li
 licence=$!
 trap 'kill $smtp $licence 2>/dev/null; rm -rf "$out"' EXIT
 sleep 1
-dotnet build MailerHost.csproj -nologo -v q -clp:"ErrorsOnly;NoSummary" || exit 1
 dotnet run --no-build --project MailerHost.csproj -- $smtp_port $licence_port "$out"
 echo "===== serwer licencji ====="
 cat "$out/licencja.txt"

@@ -17,7 +17,7 @@ namespace Soneta.Business.App
     {
         readonly Dictionary<Type, (List<Row>, FeatureDefinitions)> tabele = new Dictionary<Type, (List<Row>, FeatureDefinitions)>();
         internal readonly Dictionary<Type, object> Uslugi = new Dictionary<Type, object> { [typeof(IReportService)] = new GeneratorRaportow() };
-        internal readonly CfgNode Konfiguracja = new CfgNode("");
+        internal readonly CfgNode Konfiguracja = new CfgNode();
 
         public Session CreateSession(bool readOnly, bool config) => new Session(this);
 
@@ -159,12 +159,11 @@ namespace Soneta.Business
         public FeatureCollection Features => cechy ??= new FeatureCollection(Definicje);
     }
 
-    public class SubTable : IEnumerable
+    public class SubTable
     {
         internal List<Row> Wiersze = new List<Row>();
         public virtual void Add(Row row) => Wiersze.Add(row);
         public View CreateView() => new View(Wiersze);
-        public IEnumerator GetEnumerator() => Wiersze.GetEnumerator();
     }
 
     /// <summary>
@@ -315,7 +314,6 @@ namespace Soneta.Business.UI
     [AttributeUsage(AttributeTargets.Property)]
     public class ControlEditAttribute : Attribute
     {
-        public ControlEditAttribute(ControlEditKind kind) { Kind = kind; }
-        public ControlEditKind Kind { get; }
+        public ControlEditAttribute(ControlEditKind kind) { }
     }
 }

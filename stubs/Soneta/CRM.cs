@@ -22,7 +22,7 @@ namespace Soneta.CRM
         public string Linia2 { get; set; }
     }
 
-    public enum TypRodzajuKontaktu { Telefon, Email }
+    public enum TypRodzajuKontaktu { Email }
 
     public class RodzajKontaktu
     {

@@ -15,10 +15,8 @@ namespace Soneta.Config
     {
         readonly Dictionary<string, CfgNode> wezly = new Dictionary<string, CfgNode>();
         readonly Dictionary<string, CfgAttribute> atrybuty = new Dictionary<string, CfgAttribute>();
-        internal CfgNode(string name) { Name = name; }
-        public string Name { get; }
         public CfgNode FindSubNode(string name) => wezly.GetValueOrDefault(name);
-        public CfgNode AddSubNode(string name) => wezly.TryGetValue(name, out var w) ? w : wezly[name] = new CfgNode(name);
+        public CfgNode AddSubNode(string name) => wezly.TryGetValue(name, out var w) ? w : wezly[name] = new CfgNode();
         public CfgAttribute FindAttribute(string name) => atrybuty.GetValueOrDefault(name);
         public void SetAttribute(string name, object value) => atrybuty[name] = new CfgAttribute { Value = value };
     }

@@ -30,7 +30,7 @@ namespace Soneta.Handel
         public string NumerPelny { get; set; }
     }
 
-    public enum StanDokumentuHandlowego { Bufor, Zatwierdzony, Anulowany }
+    public enum StanDokumentuHandlowego { Zatwierdzony, Anulowany }
 
     public class DokHandlowe : Table<DokumentHandlowy>
     {

@@ -7,7 +7,7 @@ using Soneta.Types;
 namespace Soneta.Kasa
 {
     public enum TypRozrachunku { Należność, Zobowiązanie }
-    public enum TypPodmiotu { Kontrahent, Pracownik }
+    public enum TypPodmiotu { Kontrahent }
 
     public interface IPodmiotKasowy
     {

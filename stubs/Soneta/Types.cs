@@ -21,10 +21,6 @@ namespace Soneta.Types
         public Date AddDays(int days) => new Date(dzien.AddDays(days));
         public static explicit operator DateTime(Date d) => d.dzien;
         public int CompareTo(Date other) => dzien.CompareTo(other.dzien);
-        public static bool operator <(Date a, Date b) => a.dzien < b.dzien;
-        public static bool operator >(Date a, Date b) => a.dzien > b.dzien;
-        public static bool operator <=(Date a, Date b) => a.dzien <= b.dzien;
-        public static bool operator >=(Date a, Date b) => a.dzien >= b.dzien;
         public override string ToString() => dzien.ToString("yyyy-MM-dd");
     }
 
@@ -33,10 +29,9 @@ namespace Soneta.Types
     /// </summary>
     public class FromTo
     {
-        public FromTo(Date from, Date to) { From = from; To = to; }
-        public Date From { get; }
-        public Date To { get; }
-        public bool Contains(Date d) => From <= d && d <= To;
+        readonly Date od, doDnia;
+        public FromTo(Date from, Date to) { od = from; doDnia = to; }
+        public bool Contains(Date d) => od.CompareTo(d) <= 0 && d.CompareTo(doDnia) <= 0;
     }
 
     public readonly record struct Currency(decimal Value)

@@ -42,7 +42,8 @@ namespace enova365.Mailer.Tests
         }
 
         /// <summary>
-        /// A contractor with one e-mail contact per address, tagged with the given purpose (none for null).
+        /// A contractor with one e-mail contact per address, tagged with the given purposes
+        /// (comma-separated; none for null).
         /// </summary>
         public Kontrahent Kontrahent(string kod, params (string Adres, string Cel)[] kontakty)
         {
@@ -51,8 +52,8 @@ namespace enova365.Mailer.Tests
             foreach (var (adres, cel) in kontakty)
             {
                 var dane = new DaneKontaktowe { Kontakt = adres, Rodzaj = new RodzajKontaktu { Typ = TypRodzajuKontaktu.Email } };
-                if (cel != null)
-                    dane.CeleKontaktu.Add(new CelDanychKontaktowych { Cel = new CelKontaktu { Nazwa = cel } });
+                foreach (string nazwa in cel?.Split(',') ?? new string[0])
+                    dane.CeleKontaktu.Add(new CelDanychKontaktowych { Cel = new CelKontaktu { Nazwa = nazwa } });
                 kh.Kontakty.Add(dane);
             }
             return kh;

@@ -25,8 +25,7 @@ namespace enova365.Mailer.Tests
         public void AdresaciObuRodzajowIPosrednik()
         {
             var baza = new Baza();
-            Kontrahent kh = baza.Kontrahent("K1", ("bez-celu@k1.example", null), ("faktury@k1.example", "Faktury"), ("automat@k1.example", "AutomatMailer"), ("oba@k1.example", "AutomatMailer"));
-            kh.Kontakty.Cast<DaneKontaktowe>().Last().CeleKontaktu.Add(new CelDanychKontaktowych { Cel = new CelKontaktu { Nazwa = "Faktury" } });
+            Kontrahent kh = baza.Kontrahent("K1", ("bez-celu@k1.example", null), ("faktury@k1.example", "Faktury"), ("automat@k1.example", "AutomatMailer"), ("oba@k1.example", "AutomatMailer,Faktury"));
             var mailer = baza.NowyMailer(kh);
             string Adresaci(MailerRodzajAdresatow rodzaj)
             {
