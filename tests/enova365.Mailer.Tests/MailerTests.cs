@@ -118,8 +118,12 @@ namespace enova365.Mailer.Tests
             MemoText adresaci = MemoText.Empty;
             adresaci.Add("a@k1.example");
             adresaci.Add("b@k1.example");
+            byte[] trescPdf = File.ReadAllBytes(pdf[0].attachmentPath);
             foreach (var (zalaczniki, bezZip, zestawienie) in new[] { (true, false, false), (true, true, false), (false, false, false), (false, false, true) })
+            {
+                File.WriteAllBytes(pdf[0].attachmentPath, trescPdf);
                 Assert.Null(Baza.Wywolaj(mailer, "sendMail", pdf, adresaci, "Temat", "Treść", zalaczniki, bezZip, zestawienie));
+            }
 
             string Zalaczniki((List<string>, string Tresc) w) => string.Join(",", Regex.Matches(w.Tresc, @"; name=(\S+)").Select(m => m.Groups[1].Value));
             string nazwaPdf = Prywatna("DokumentFilename");
@@ -128,6 +132,7 @@ namespace enova365.Mailer.Tests
             Assert.Equal(nazwaPdf, Zalaczniki(Assert.Single(rozSmtp.Wiadomosci)));
             Assert.Contains("From: rozrachunki@firma.example", rozSmtp.Wiadomosci[0].Tresc);
 
+            File.WriteAllBytes(pdf[0].attachmentPath, trescPdf);
             var bezSerwera = new Baza(("SMTPServer", "127.0.0.1"), ("SMTPPort", Baza.CichyPort())).NowyMailer(null);
             Assert.Equal("Błąd", ((MessageBoxInformation)Baza.Wywolaj(bezSerwera, "sendMail", pdf, adresaci, "Temat", "Treść", false, false, false)).Caption);
         }

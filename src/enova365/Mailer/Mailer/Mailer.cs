@@ -75,6 +75,11 @@ namespace enova365.Mailer.Mailer
             }
         }
         /// <summary>
+        /// The selected documents or, with none selected, the documents of the selected settlements,
+        /// as isVisibleSendDocumentBtns checks them.
+        /// </summary>
+        private DokumentHandlowy[] wybraneDokumenty => DokHandlowe ?? ((RozrachunekIdx[])Context[typeof(RozrachunekIdx[])]).Select(r => r.Dokument.Dokument).Distinct().ToArray();
+        /// <summary>
         /// Shown for a contractor in context, or for a settlements view whose subject is a
         /// contractor. Both cases also require MailerCzyRozrachunkiKontrahenta.
         /// </summary>
@@ -107,8 +112,8 @@ namespace enova365.Mailer.Mailer
         {
             // Templates are read through a separately created session, while the settings use the
             // context's Session.
-            Session session = context.Login.CreateSession(true, true);
-            configDocumentTemplates = ConfigDocumentTemplate.ParseXmlAndAssignValue(session);
+            using (Session session = context.Login.CreateSession(true, true))
+                configDocumentTemplates = ConfigDocumentTemplate.ParseXmlAndAssignValue(session);
             configEnova = new UstawieniaEnova(Session);
         }
         [Action("Wyślij dokument jako załącznik",
@@ -138,7 +143,7 @@ namespace enova365.Mailer.Mailer
 
                 // Checks run in this order: template, recipients, sent flag. Each failure is
                 // appended to the summary and the loop moves on without generating a PDF.
-                foreach (DokumentHandlowy dok in DokHandlowe)
+                foreach (DokumentHandlowy dok in wybraneDokumenty)
                 {
                     ConfigDocumentTemplate template = configDocumentTemplates
                         .Where(dt => dt.SymbolDokumentu == dok.Definicja.Symbol).FirstOrDefault();
@@ -258,7 +263,7 @@ namespace enova365.Mailer.Mailer
                 string statusErrorMessage = string.Empty;
                 //aktualna opcja: wygenerowanie 1 zipa dla wszystkich dokumentow, jezeli rozsyla do 2 (lub wiecej kontrahentów) to zapisywane sa nazwy dla których się nie udało: print statuserrormessage
                 // opcja alternatywna: grupowanie per kontrahent (kontrahent 1 - 1 zip, kontrahent 2 - 1 zip)
-                var dokumentGroup = DokHandlowe.GroupBy(dok => dok.Kontrahent);
+                var dokumentGroup = wybraneDokumenty.GroupBy(dok => dok.Kontrahent);
                 foreach (var kontrahentGroup in dokumentGroup)
                 {
                     List<MailAttachmentParams> mailAttachmentParams = new List<MailAttachmentParams>();
@@ -690,9 +695,8 @@ namespace enova365.Mailer.Mailer
                 setReportResultAndContextProperties(out reportResult, dok, base.Context, template);
                 base.Session.GetService(out IReportService reportService);
 
-                Stream stream = reportService.GenerateReport(reportResult);
-
-                CoreTools.StreamCopyToFile(stream, DokumentPdfPath);
+                using (Stream stream = reportService.GenerateReport(reportResult))
+                    CoreTools.StreamCopyToFile(stream, DokumentPdfPath);
 
                 // When enabled, this waits up to 30 seconds for the file to appear on disk, then
                 // continues either way without raising an error.
@@ -812,6 +816,10 @@ namespace enova365.Mailer.Mailer
 
             // All recipients go in one send call, as the MemoText converted to a string.
             Email.EmailSendStatus status = email.Send((string)adresaci, subject, msg, attachments);
+            // Sent or not, the attachments release their streams and the rendered PDFs leave the
+            // temp folder; each action renders its own again.
+            attachments.ForEach(a => a.Dispose());
+            doks.ForEach(ap => File.Delete(ap.attachmentPath));
             if (!status.Status)
             {
                 return Tools.MBox("Błąd", status.Msg, MessageBoxInformationType.Error);
