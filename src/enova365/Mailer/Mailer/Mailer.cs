@@ -610,8 +610,8 @@ namespace enova365.Mailer.Mailer
                     // all, or at least one purpose other than AUTMailerCelKontaktu. A contact
                     // whose every purpose is that one is left out. A purpose with no Cel counts as
                     // "other".
-                    var isDeleted = dane.CeleKontaktu.Count() == 0 || dane.CeleKontaktu.Where(ck => ck.Cel?.Nazwa != configEnova.AUTMailerCelKontaktu).Count() > 0;
-                    if (isDeleted)
+                    var isActive = dane.CeleKontaktu.Count() == 0 || dane.CeleKontaktu.Where(ck => ck.Cel?.Nazwa != configEnova.AUTMailerCelKontaktu).Count() > 0;
+                    if (isActive)
                         adresaci.Add(dane.Kontakt);
                 }
                 else
@@ -798,16 +798,16 @@ namespace enova365.Mailer.Mailer
 
                 if (sendAttchmts && ap.dokument != null)
                 {
-                    foreach (Soneta.Business.Db.Attachment znacznik in ap.dokument.Attachments)
+                    foreach (Soneta.Business.Db.Attachment zalacznik in ap.dokument.Attachments)
                     {
                         // A document's stored attachments are added only when the template allows
                         // them. Zip files among them are skipped only when the contractor has "Nie
                         // wysyłaj ZIP" set. The extension is compared with "zip" exactly.
-                        if (znacznik.Extension != "zip" || !nieWysylajZip)
+                        if (zalacznik.Extension != "zip" || !nieWysylajZip)
                         {
-                            ContentType contentType = new ContentType(znacznik.MimeType);
-                            var att = new System.Net.Mail.Attachment(znacznik.SaveToStream(), contentType);
-                            att.Name = znacznik.Name;
+                            ContentType contentType = new ContentType(zalacznik.MimeType);
+                            var att = new System.Net.Mail.Attachment(zalacznik.SaveToStream(), contentType);
+                            att.Name = zalacznik.Name;
                             attachments.Add(att);
                         }
                     }
@@ -1024,25 +1024,24 @@ namespace enova365.Mailer.Mailer
 
                                 <tbody>";
 
-                    // "page" indexes settlements, not pages. rozrachunkiIndex carries the position
-                    // into the next page, and the loop stops after MailerRowsPerPage rows or at
-                    // the end of the list.
-                    for (var page = rozrachunkiIndex; rowsPerPageCount <= configEnova.MailerRowsPerPage; page++, rozrachunkiIndex++)
+                    // rozrachunkiIndex carries the position into the next page, and the loop stops
+                    // after MailerRowsPerPage rows or at the end of the list.
+                    for (var index = rozrachunkiIndex; rowsPerPageCount <= configEnova.MailerRowsPerPage; index++, rozrachunkiIndex++)
                     {
-                        if (page == rozrachunki.Count)
+                        if (index == rozrachunki.Count)
                             break;
 
-                        var currentRoz = rozrachunki[page];
+                        var currentRoz = rozrachunki[index];
                         var currentRozDays = currentRoz.ZwłokaNaDzień(Date.Today);
                         // Overdue days above zero are shown in red; zero or negative values are
                         // shown without styling.
-                        var javaClass = currentRozDays > 0 ? " class=\"font-red\"" : "";
+                        var cssClass = currentRozDays > 0 ? " class=\"font-red\"" : "";
 
                         html +=
                             $@"<tr>
                                 <td>{currentRoz.Numer}</td>
                                 <td>{currentRoz.Data}</td>
-                                <td{javaClass}>{currentRozDays}</td>
+                                <td{cssClass}>{currentRozDays}</td>
                                 <td>{currentRoz.DoRozliczenia}</td>
                                 <td>{currentRoz.Termin}</td>
                             </tr>";

@@ -61,7 +61,7 @@ namespace enova365.Mailer.Mailer
 
                         foreach (Platnosc p in lstPlatnosci)
                         {
-                            wyslijPlatnoscEMAILEMem(session, ustEnova, p);
+                            wyslijPlatnoscEMAILEM(session, ustEnova, p);
                         }
 
                         // Send-time stamps written during the loop are persisted only by this
@@ -207,7 +207,7 @@ namespace enova365.Mailer.Mailer
         /// Sends one payment reminder. Every failure is logged and swallowed so the remaining
         /// payments are still processed.
         /// </summary>
-        private static void wyslijPlatnoscEMAILEMem(Session session, UstawieniaEnova ustEnova, Platnosc p)
+        private static void wyslijPlatnoscEMAILEM(Session session, UstawieniaEnova ustEnova, Platnosc p)
         {
             try
             {
