@@ -16,7 +16,8 @@ namespace enova365.Mailer.API
 
         /// <summary>
         /// Sends sales documents through the Mailer. All documents go into the context, but only
-        /// the first one's session is used. Success requires the caption to equal "Sukces" exactly.
+        /// the first one's session is used. Success requires the caption to equal
+        /// Mailer.SuccessCaption exactly.
         /// </summary>
         public static OperationStatus SendMail(DokumentHandlowy[] dokumenty)
         {
@@ -27,8 +28,7 @@ namespace enova365.Mailer.API
                     return new OperationStatus(false, "WARNING: Nie przekazano dokumentów do wysyłki.");
                 }
 
-                var fst = dokumenty.First();
-                Session session = fst.Session;
+                Session session = dokumenty.First().Session;
 
                 Context cx = Context.Empty.Clone(session);
                 cx.Set(dokumenty);
@@ -36,7 +36,7 @@ namespace enova365.Mailer.API
                 enova365.Mailer.Mailer.Mailer mailer = (enova365.Mailer.Mailer.Mailer)cx.CreateObject(null, typeof(enova365.Mailer.Mailer.Mailer), null);
                 MessageBoxInformation mbi = mailer.SendDocument(cx);
 
-                return new OperationStatus(mbi.Caption == "Sukces", mbi.Text);
+                return new OperationStatus(mbi.Caption == enova365.Mailer.Mailer.Mailer.SuccessCaption, mbi.Text);
             }
             catch (Exception ex) { return new OperationStatus(false, "ERROR: " + Tools.GetExceptionErrors(ex)); }
         }

@@ -290,7 +290,7 @@ namespace enova365.Mailer.Mailer
                         if (pdfStatus is MessageBoxInformation)
                         {
                             clearMemoText(adresaci);
-                            return (MessageBoxInformation)pdfStatus;
+                            return pdfStatus;
                         }
                         // Path and filename are captured here, straight after this document's PDF
                         // is rendered. The next iteration's generateDokPdf changes
@@ -343,14 +343,14 @@ namespace enova365.Mailer.Mailer
                         if (sendStatus is MessageBoxInformation)
                         {
                             clearMemoText(adresaci);
-                            return (MessageBoxInformation)sendStatus;
+                            return sendStatus;
                         }
 
                         var updateStatus = updateDokFeature(templateGroup.ToList());
                         if (updateStatus is MessageBoxInformation)
                         {
                             clearMemoText(adresaci);
-                            return (MessageBoxInformation)updateStatus;
+                            return updateStatus;
                         }
                     }
                 }
@@ -453,7 +453,7 @@ namespace enova365.Mailer.Mailer
                         if (pdfStatus is MessageBoxInformation)
                         {
                             clearMemoText(adresaci);
-                            return (MessageBoxInformation)pdfStatus;
+                            return pdfStatus;
                         }
 
                         List<MailAttachmentParams> mailAttachmentParams = new List<MailAttachmentParams>
@@ -475,14 +475,14 @@ namespace enova365.Mailer.Mailer
                         if (sendStatus is MessageBoxInformation)
                         {
                             clearMemoText(adresaci);
-                            return (MessageBoxInformation)sendStatus;
+                            return sendStatus;
                         }
 
                         var updateStatus = updateRozrachunkiFeature(kontrahentBazowy);
                         if (updateStatus is MessageBoxInformation)
                         {
                             clearMemoText(adresaci);
-                            return (MessageBoxInformation)updateStatus;
+                            return updateStatus;
                         }
                     }
                 }
@@ -730,12 +730,7 @@ namespace enova365.Mailer.Mailer
         {
             try
             {
-                string head = getHead();
-                string headerTable = getHeader(kontrahent);
-                var tableRows = getTable(rozrachunki);
-                string endDecl = getEnd();
-
-                var html = head + headerTable + tableRows + endDecl;
+                var html = getHead() + getHeader(kontrahent) + getTable(rozrachunki) + getEnd();
                 var normalizedName = ToolsString.ReplaceSpecialChar(kontrahent.Nazwa);
                 // The normalised contractor name is cut to its first 15 characters; shorter names
                 // are kept whole.
@@ -995,8 +990,7 @@ namespace enova365.Mailer.Mailer
             {
                 // Example: 23 settlements with 10 rows per page give 2.3, which rounds up to 3
                 // pages of 10, 10 and 3 rows.
-                var loops = (double)rozrachunki.Count / configEnova.MailerRowsPerPage;
-                var pages = Math.Ceiling(loops);
+                var pages = Math.Ceiling((double)rozrachunki.Count / configEnova.MailerRowsPerPage);
                 var rozrachunkiIndex = 0;
 
                 var sum = Currency.Zero;

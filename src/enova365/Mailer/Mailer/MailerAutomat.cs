@@ -90,7 +90,7 @@ namespace enova365.Mailer.Mailer
         {
             // The date prefix follows the current culture, while the file name always uses the
             // yyyyMMdd form, which gives one file per day.
-            string date = DateTime.Now.ToShortDateString().ToString() + " " + DateTime.Now.ToLongTimeString().ToString() + " ==> ";
+            string date = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " ==> ";
 
             string yearS = DateTime.Now.Year.ToString("0000");
             string monthS = DateTime.Now.Month.ToString("00");
@@ -224,11 +224,10 @@ namespace enova365.Mailer.Mailer
                 // is retried on the next run.
                 if (string.IsNullOrEmpty(strAdresaci)) return;
 
-                string contresc_platnosc = przygotujTrescPlatnosci(p, ustEnova, "email");
+                string body = przygotujTrescPlatnosci(p, ustEnova, "email");
                 // Empty text means the payment is not due for a reminder now.
-                if (contresc_platnosc != "")
+                if (body != "")
                 {
-                    string body = contresc_platnosc;
                     Email email = new Email(ustEnova.MailerIMAPServer, ustEnova.MailerIMAPPort, ustEnova.MailerIMAPInbox, ustEnova.MailerSMTPServer, ustEnova.MailerSMTPPort, ustEnova.MailerUser, ustEnova.MailerPassword, ustEnova.MailerSMTPSSL, ustEnova.MailerIMAPSSL, ustEnova.MailerUsername, ustEnova.MailerSender, ustEnova.MailerIMAPCzyUzyc, true);
                     string recipients = (string)adresaci;
                     string subject = ustEnova.AUTdeTematEMAILPlatnosc;
@@ -263,11 +262,8 @@ namespace enova365.Mailer.Mailer
         /// </summary>
         protected static Kontrahent GetKontrahentFromPodmiot(IPodmiotKasowy p)
         {
-            Kontrahent kh = null;
-
             CRMModule crmMod = CRMModule.GetInstance(p.Session);
-            kh = crmMod.Kontrahenci.WgKodu[p.Kod];
-            return kh;
+            return crmMod.Kontrahenci.WgKodu[p.Kod];
         }
 
         /// <summary>
@@ -348,10 +344,7 @@ namespace enova365.Mailer.Mailer
             // Named placeholders in the chosen template are filled from the payment's properties.
             StringFormatCompiler cp = new StringFormatCompiler();
             StringFormatWithNamedArguments compiled = cp.Compile(tresc);
-            string formattedString = new Formatter().Process(compiled, p);
-            string ret = formattedString.ToString();
-
-            return ret;
+            return new Formatter().Process(compiled, p);
         }
 
         /// <summary>
